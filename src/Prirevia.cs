@@ -84,7 +84,8 @@ public static class Program
 
     public static UpdateManifest GetManifest()
     {
-        var req = (HttpWebRequest)WebRequest.Create(ManifestUrl);
+        // An appSettings key ManifestUrl in Prirevia.exe.config replaces the built-in address.
+        var req = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["ManifestUrl"] ?? ManifestUrl);
         req.Method = "GET";
         req.Timeout = 6000;
         req.ReadWriteTimeout = 6000;

@@ -44,7 +44,8 @@ public class RulesTests : IDisposable
         string install = Path.Combine(dir, "install");
         Directory.CreateDirectory(install);
         File.WriteAllText(Path.Combine(install, "old.txt"), "old");
-        string zip = MakeZip("data/", "data/deep/new.txt", "old.txt", "Prirevia.exe", "version.txt", "sub/PRIREVIA.EXE", "sub/version.txt");
+        string zip = Path.Combine(dir, "patch.zip");
+        File.WriteAllBytes(zip, MakeZip("data/", "data/deep/new.txt", "old.txt", "Prirevia.exe", "version.txt", "sub/PRIREVIA.EXE", "sub/version.txt"));
 
         Program.ExtractPatch(zip, install);
 
@@ -61,17 +62,18 @@ public class RulesTests : IDisposable
     {
         string install = Path.Combine(dir, "Game");
         Directory.CreateDirectory(install);
-        string zip = MakeZip("../Game2/evil.txt");
+        string zip = Path.Combine(dir, "patch.zip");
+        File.WriteAllBytes(zip, MakeZip("../Game2/evil.txt"));
 
         Assert.ThrowsAny<Exception>(() => Program.ExtractPatch(zip, install));
         Assert.False(Directory.Exists(Path.Combine(dir, "Game2")));
     }
 
     // Each entry holds its own name, so a test can tell which entry a file came from.
-    private string MakeZip(params string[] entries)
+    internal static byte[] MakeZip(params string[] entries)
     {
-        string zip = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".zip");
-        using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        var stream = new MemoryStream();
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
         {
             foreach (string name in entries)
             {
@@ -81,6 +83,6 @@ public class RulesTests : IDisposable
                     writer.Write(name);
             }
         }
-        return zip;
+        return stream.ToArray();
     }
 }
