@@ -312,6 +312,9 @@ public sealed class UpdaterForm : Form
                     e.Cancel = true;
                     return;
                 }
+                // The form stays open until the cancelled download reports back, as after Cancel,
+                // so the partial file is deleted before the form closes.
+                e.Cancel = true;
                 client.CancelAsync();
             }
         };

@@ -118,7 +118,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void CancelStopsTheDownloadAndStartsNothing()
+    public void CancelOrClosingStopsTheDownloadAndStartsNothing()
     {
         File.WriteAllText(At(Program.VersionFile), "1");
         server.Slow = true;
@@ -131,9 +131,19 @@ public class LauncherTests : IDisposable
             cancelled = true;
             form.Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick();
         });
-
         Assert.True(cancelled);
         Assert.Empty(prompts);
+
+        // Closing asks first: No keeps the download going, Yes cancels it. The close is posted, as
+        // a click on the window's X would be, so the timer can answer the prompt it raises.
+        int closes = 0;
+        RunMain(form =>
+        {
+            if (closes > prompts.Count || !shown.Any(text => text.Contains(" MB / "))) return;
+            if (closes++ < 2) form.BeginInvoke(new Action(form.Close));
+        }, DialogResult.No, DialogResult.Yes);
+        Assert.Equal(new[] { "Aktualizacja jest w trakcie.\nNa pewno przerwac?", "Aktualizacja jest w trakcie.\nNa pewno przerwac?" }, prompts);
+
         Assert.Equal("1", File.ReadAllText(At(Program.VersionFile)));
         Assert.Equal("", GameLog(500));
         Assert.Equal(zipsBefore, TempZips());
